@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -162,5 +163,51 @@ namespace Ambermoon.Mod
             // Filter out any non-digit chars in the beginning and something that isn't a number or . afterwards
             return System.Version.TryParse(new string(version.SkipWhile(ch => !char.IsAsciiDigit(ch)).TakeWhile(ch => char.IsAsciiDigit(ch) || ch == '.').ToArray()), out result);
         }
+    }
+
+    /// <summary>
+    /// What a mod needs of the base game.
+    /// </summary>
+    public class ModBaseRequirement
+    {
+        public ModBaseGame Game { get; set; }
+        /// <summary>
+        /// The lowest version of the base game the mod runs on, or null for any.
+        /// </summary>
+        public string? MinVersion { get; set; }
+    }
+
+    public enum ModBaseGame
+    {
+        /// <summary>
+        /// The mod runs on the original game and on the advanced one.
+        /// </summary>
+        Any,
+        Original,
+        Advanced
+    }
+
+    /// <summary>
+    /// The version of a mod: "major" or "major.minor".
+    /// </summary>
+    public readonly record struct ModVersion(int Major, int Minor)
+    {
+        /// <summary>
+        /// Anything that isn't one or two whole numbers gives 1.0.
+        /// </summary>
+        public static ModVersion Parse(string version)
+        {
+            var parts = (version ?? "").Split('.');
+            int minor = 0;
+
+            if (parts.Length <= 2 && TryParsePart(parts[0], out var major) &&
+                (parts.Length == 1 || TryParsePart(parts[1], out minor)))
+                return new(major, minor);
+
+            return new(1, 0);
+        }
+
+        static bool TryParsePart(string part, out int value) =>
+            int.TryParse(part, NumberStyles.None, CultureInfo.InvariantCulture, out value);
     }
 }

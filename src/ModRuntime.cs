@@ -155,6 +155,12 @@ namespace Ambermoon.Mod
             IModSource source;
             string directory;
 
+            public ModLoadContext(IModSource source, string directory, string name) : base(name)
+            {
+                this.source = source;
+                this.directory = directory;
+            }
+
             protected override Assembly? Load(AssemblyName assemblyName)
             {
                 // Matching is by simple name only, ignoring the version, so the mod shares the

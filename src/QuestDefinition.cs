@@ -154,4 +154,25 @@ namespace Ambermoon.Mod
         /// </summary>
         public int Amount { get; set; } = 1;
     }
+
+    /// <summary>
+    /// The kinds of quest triggers.
+    /// </summary>
+    public enum QuestTriggerType
+    {
+        /// <summary>Another step (<see cref="QuestTrigger.Step"/>) is completed.</summary>
+        StepCompleted,
+        /// <summary>The player moves onto the map or onto a tile of it.</summary>
+        Map,
+        /// <summary>An event of the map (or at a tile of it) runs.</summary>
+        Event,
+        /// <summary>The party holds an amount of an item.</summary>
+        Item,
+        /// <summary>A battle is won.</summary>
+        Battle,
+        /// <summary>A party member joins.</summary>
+        PartyMemberJoined,
+        /// <summary>A party member reaches a level.</summary>
+        Level
+    }
 }

@@ -8,6 +8,18 @@ using System.Text;
 namespace Ambermoon.Mod.Packaging
 {
     /// <summary>
+    /// The files of one mod. Paths are relative to the mod's root and use '/' separators.
+    /// </summary>
+    public interface IModSource : IDisposable
+    {
+        string Location { get; }
+        bool Exists(string path);
+        byte[] ReadAllBytes(string path);
+        /// <summary>All files beneath the directory, in ordinal order.</summary>
+        IEnumerable<string> ListFiles(string directory);
+    }
+
+    /// <summary>
     /// Access to a mod's files, which can live in a plain folder during development or
     /// be packed into a .mod archive when shared.
     /// </summary>
@@ -44,8 +56,10 @@ namespace Ambermoon.Mod.Packaging
         {
             // GetFullPath resolves segments such as ".." before the check below.
             var fullPath = Path.GetFullPath(Path.Combine(Location, ModSourceExtensions.Normalize(path)));
-            // A mod must not be able to escape its own folder.
-            if (!fullPath.StartsWith(Location, StringComparison.Ordinal))
+            // A mod must not be able to escape its own folder, not even into a sibling folder
+            // whose name starts with the mod folder's name ("a" and "a2").
+            if (fullPath != Location && !fullPath.StartsWith(
+                    Location.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
                 throw new UnauthorizedAccessException($"Path '{path}' is outside of the mod.");
             return fullPath;
         }
