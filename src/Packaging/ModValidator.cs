@@ -11,7 +11,7 @@ namespace Ambermoon.Mod.Packaging
     public static class ModValidator
     {
         /// <summary>The folders whose files are named by a 1-based index.</summary>
-        static readonly string[] IndexedAssetFolders =
+        internal static readonly string[] IndexedAssetFolders =
             { "maps", "monsters", "monstergroups", "items", "partymembers", "npcs" };
 
         public record Result(List<string> Errors, List<string> Warnings)
