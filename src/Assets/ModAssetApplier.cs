@@ -68,7 +68,7 @@ namespace Ambermoon.Mod.Assets
                 else if (folder == "music")
                 {
                     // The music files themselves are listed by GetMusicFiles.
-                    if (!IsMusicFile(file))
+                    if (!ModValidator.IsMusicFile(file))
                         Warnings.Add($"'{file}' is not used (expected music/{{song number}}.mp3).");
                 }
                 else
@@ -109,13 +109,6 @@ namespace Ambermoon.Mod.Assets
         }
 
         /// <summary>
-        /// Only the first character must be a digit, as in "12-battle.mp3".
-        /// </summary>
-        static bool IsMusicFile(string file) =>
-            file.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase) &&
-            char.IsAsciiDigit(Path.GetFileName(file)[0]);
-
-        /// <summary>
         /// The .mp3 files under assets/music by the number that their name starts with
         /// ("12-battle.mp3" is song 12). On a repeated number the first in ordinal order wins.
         /// </summary>
@@ -123,7 +116,7 @@ namespace Ambermoon.Mod.Assets
         {
             var musicFiles = new Dictionary<int, string>();
 
-            foreach (var file in source.ListFiles("assets/music").Where(IsMusicFile))
+            foreach (var file in source.ListFiles("assets/music").Where(ModValidator.IsMusicFile))
             {
                 if (int.TryParse(string.Concat(Path.GetFileName(file).TakeWhile(char.IsAsciiDigit)), out var song))
                     musicFiles.TryAdd(song, file);

@@ -22,6 +22,16 @@ namespace Ambermoon.Mod.Packaging
             public bool Success => Errors.Count == 0;
         }
 
+        /// <summary>
+        /// Only the first character must be a digit, so "12-battle.mp3" passes.
+        /// </summary>
+        internal static bool IsMusicFile(string file)
+        {
+            var name = System.IO.Path.GetFileNameWithoutExtension(file);
+            return file.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase) &&
+                name.Length > 0 && char.IsAsciiDigit(name[0]);
+        }
+
         public static Result Validate(IModSource source)
         {
             var errors = new List<string>();
@@ -117,11 +127,8 @@ namespace Ambermoon.Mod.Packaging
 
                     if (folder == "music")
                     {
-                        var name = System.IO.Path.GetFileNameWithoutExtension(file);
-                        // Only the first character must be a digit, so "12-battle.mp3" passes.
                         // Music files are never opened.
-                        if (!file.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase) ||
-                            name.Length == 0 || !char.IsAsciiDigit(name[0]))
+                        if (!IsMusicFile(file))
                             warnings.Add($"'{file}' is not used (expected music/{{song number}}.mp3).");
                     }
                 }
