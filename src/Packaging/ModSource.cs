@@ -96,14 +96,23 @@ namespace Ambermoon.Mod.Packaging
         public PackedModSource(Stream stream, string location)
         {
             Location = location;
-            // The archive owns the stream, so disposing the source closes the file.
-            archive = new ZipArchive(stream, ZipArchiveMode.Read, leaveOpen: false);
-            // Entries ending in '/' are directory markers, not files. Two entries that normalize
-            // to the same name make ToDictionary throw, so such an archive can't be opened.
-            entries = archive.Entries
-                .Where(entry => !entry.FullName.EndsWith('/'))
-                .ToDictionary(entry => ModSourceExtensions.Normalize(entry.FullName),
-                    StringComparer.Ordinal);
+            try
+            {
+                // The archive owns the stream, so disposing the source closes the file.
+                archive = new ZipArchive(stream, ZipArchiveMode.Read, leaveOpen: false);
+                // Entries ending in '/' are directory markers, not files. Two entries that normalize
+                // to the same name make ToDictionary throw, so such an archive can't be opened.
+                entries = archive.Entries
+                    .Where(entry => !entry.FullName.EndsWith('/'))
+                    .ToDictionary(entry => ModSourceExtensions.Normalize(entry.FullName),
+                        StringComparer.Ordinal);
+            }
+            catch
+            {
+                // No source is left to dispose, so the file is closed here.
+                stream.Dispose();
+                throw;
+            }
         }
 
         public bool Exists(string path) =>
