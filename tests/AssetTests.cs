@@ -153,6 +153,7 @@ namespace Ambermoon.Mod.Tests
             Assert.Equal(1u, builder.AddWall(1, TileFlags.None, AutomapType.Wall, 4, new[] { new WallOverlay(2, 1, 1, 2, 2, true) }));
             Assert.Equal(1u, builder.AddObject(3, 2, 1, TileFlags.Transparency, frames: 3));
             Assert.Equal(2u, builder.CopyObject(2, 1));
+            Assert.Equal(3u, builder.CopyObject(2, 1, TileFlags.Transparency));
             Assert.Throws<KeyNotFoundException>(() => builder.CopyObject(2, 2));
 
             var labdata = builder.Labdata;
@@ -164,6 +165,7 @@ namespace Ambermoon.Mod.Tests
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, labdata.ObjectGraphics[0].Data);
             Assert.Equal((TileFlags)0x50000002, labdata.ObjectInfos[0].Flags);
             Assert.Equal((TileFlags)0x50000001, labdata.ObjectInfos[1].Flags);
+            Assert.Equal(((TileFlags)0x50000003, (TileFlags)0x30000001), (labdata.ObjectInfos[2].Flags, info.Flags));
             Assert.Equal((short)20, labdata.Objects[1].SubObjects[0].Y);
             Assert.Same(source.ObjectGraphics[0], labdata.ObjectGraphics[1]);
         }

@@ -147,18 +147,31 @@ namespace Ambermoon.Mod.Assets
                 throw new KeyNotFoundException($"Labdata {labdataIndex} has no object {objectIndex}.");
 
             var sourceObject = source.Objects[(int)objectIndex - 1];
+            // Each source info is copied once, so the new flags change neither the source labdata
+            // nor an earlier copy, and sub-objects that share an info share its copy.
+            var copies = new Dictionary<Labdata.ObjectInfo, Labdata.ObjectInfo>();
             var subObjectsAndGraphics = sourceObject.SubObjects.Select(subObject =>
             {
                 var objectInfo = subObject.Object;
                 // The graphic is found by position because ObjectInfos and ObjectGraphics are
                 // parallel lists.
                 var graphic = source.ObjectGraphics[source.ObjectInfos.IndexOf(objectInfo)];
-                objectInfo.Flags = AdjustFlags(objectInfo.Flags, flagsOverride);
-                return (subObject, objectInfo, graphic);
+                if (!copies.TryGetValue(objectInfo, out var copy))
+                    copies.Add(objectInfo, copy = new Labdata.ObjectInfo
+                    {
+                        Flags = AdjustFlags(objectInfo.Flags, flagsOverride),
+                        TextureIndex = objectInfo.TextureIndex,
+                        NumAnimationFrames = objectInfo.NumAnimationFrames,
+                        TextureWidth = objectInfo.TextureWidth,
+                        TextureHeight = objectInfo.TextureHeight,
+                        MappedTextureWidth = objectInfo.MappedTextureWidth,
+                        MappedTextureHeight = objectInfo.MappedTextureHeight
+                    });
+                return (subObject, objectInfo: copy, graphic);
             });
 
-            // The lazy projection is enumerated twice, so AdjustFlags runs twice per sub-object.
-            // Applying it twice gives the same result as applying it once.
+            // The lazy projection is enumerated twice. The second pass finds the copies of the
+            // first, so each sub-object keeps the info that is added to this labdata.
             return AddObject(sourceObject.AutomapType, subObjectsAndGraphics.Select(s => new Labdata.ObjectPosition
             {
                 X = s.subObject.X, Y = s.subObject.Y, Z = s.subObject.Z, Object = s.objectInfo
