@@ -48,7 +48,7 @@ namespace Ambermoon.Mod
         class StoredOptions
         {
             public List<string> Applied { get; set; } = new();
-            public Dictionary<string, Newtonsoft.Json.Linq.JToken> Options { get; set; } = new();
+            public Dictionary<string, JToken> Options { get; set; } = new();
         }
 
         readonly string? file;
@@ -67,7 +67,7 @@ namespace Ambermoon.Mod
             foreach (var pair in stored.Options)
             {
                 if (AllowedOptions.TryGetValue(pair.Key, out var type) && TryConvert(pair.Value, type, out var value))
-                    this.values[pair.Key] = value!;
+                    values[pair.Key] = value!;
             }
         }
 
@@ -78,7 +78,7 @@ namespace Ambermoon.Mod
         /// strings to bool or enums and safes an otherwise meaningless full roundtrip of JSON serialization.
         /// </para>
         /// </summary>
-        static bool TryConvert(Newtonsoft.Json.Linq.JToken token, Type type, out object? value)
+        static bool TryConvert(JToken token, Type type, out object? value)
         {
             // The JSON type must match exactly. A bool option rejects 1 and "true", an int option
             // rejects 1.5 and "1", and enums are accepted only as strings.
@@ -118,7 +118,7 @@ namespace Ambermoon.Mod
         /// </summary>
         /// <param name="options">The options that should be validated against <see cref="AllowedOptions"/>.</param>
         /// <exception cref="InvalidDataException">If any option is wrong. The exception text includes the reason.</exception>
-        public static void Validate(IReadOnlyDictionary<string, Newtonsoft.Json.Linq.JToken> options)
+        public static void Validate(IReadOnlyDictionary<string, JToken> options)
         {
             // The first bad entry throws, and no later entries are checked.
             foreach (var option in options)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Ambermoon.Data;
 using Ambermoon.Mod.Assets;
@@ -27,7 +28,7 @@ namespace Ambermoon.Mod.Packaging
         /// </summary>
         internal static bool IsMusicFile(string file)
         {
-            var name = System.IO.Path.GetFileNameWithoutExtension(file);
+            var name = Path.GetFileNameWithoutExtension(file);
             return file.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase) &&
                 name.Length > 0 && char.IsAsciiDigit(name[0]);
         }
@@ -84,7 +85,7 @@ namespace Ambermoon.Mod.Packaging
                             continue;
                         }
                         // Names like "0.json", "-1.json" or "intro.json" are errors, not warnings.
-                        if (!uint.TryParse(System.IO.Path.GetFileNameWithoutExtension(file), out var index) || index == 0)
+                        if (!uint.TryParse(Path.GetFileNameWithoutExtension(file), out var index) || index == 0)
                         {
                             errors.Add($"'{file}': the file name must be a 1-based index.");
                             continue;
@@ -112,8 +113,8 @@ namespace Ambermoon.Mod.Packaging
                             continue;
                         // The path must be exactly assets/graphics/{GraphicType}/{index}.png, with
                         // the type name matched case-insensitively.
-                        if (parts.Length != 4 || !System.Enum.TryParse<GraphicType>(parts[2], true, out _) ||
-                            !int.TryParse(System.IO.Path.GetFileNameWithoutExtension(parts[3]), out _) ||
+                        if (parts.Length != 4 || !Enum.TryParse<GraphicType>(parts[2], true, out _) ||
+                            !int.TryParse(Path.GetFileNameWithoutExtension(parts[3]), out _) ||
                             !file.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
                         {
                             warnings.Add($"'{file}' is not used (expected graphics/{{GraphicType}}/{{index}}.png).");
