@@ -13,7 +13,7 @@ namespace Ambermoon.Mod
     /// <summary>
     /// A loaded mod with its code and assets, ready to be attached to a game.
     /// </summary>
-    public sealed partial class ModRuntime
+    public sealed class ModRuntime
     {
         public ModPackage Package { get; }
         public ModManifest Manifest => Package.Manifest;
@@ -150,7 +150,7 @@ namespace Ambermoon.Mod
         /// are shared, others are loaded from the mod's package.
         /// Unknown assemblies are resolved by the default context.
         /// </summary>
-        sealed partial class ModLoadContext : AssemblyLoadContext
+        sealed class ModLoadContext : AssemblyLoadContext
         {
             IModSource source;
             string directory;
