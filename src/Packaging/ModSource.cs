@@ -166,9 +166,9 @@ namespace Ambermoon.Mod.Packaging
                 : new PackedModSource(path);
             try
             {
-                if (!source.Exists("mod.json"))
+                if (!source.Exists(ModManifest.FileName))
                     throw new InvalidDataException($"The mod '{path}' has no mod.json.");
-                var manifest = ModManifest.Parse(source.ReadAllText("mod.json"));
+                var manifest = ModManifest.Parse(source.ReadAllText(ModManifest.FileName));
                 if (manifest.HasCode && !source.Exists(manifest.Assembly))
                     throw new InvalidDataException(
                         $"The mod assembly '{manifest.Assembly}' was not found in mod '{path}'.");
@@ -193,7 +193,7 @@ namespace Ambermoon.Mod.Packaging
             // Only subfolders holding a mod.json count. Other subfolders are ignored without an
             // error.
             var directories = Directory.GetDirectories(modDirectory)
-                .Where(directory => File.Exists(Path.Combine(directory, "mod.json")));
+                .Where(directory => File.Exists(Path.Combine(directory, ModManifest.FileName)));
             var archives = Directory.GetFiles(modDirectory, "*" + PackedModSource.Extension);
 
             // A folder and a packed mod with the same id can both be installed:

@@ -41,10 +41,10 @@ namespace Ambermoon.Mod.Packaging
 
             try
             {
-                if (!source.Exists("mod.json"))
+                if (!source.Exists(ModManifest.FileName))
                     errors.Add("mod.json is missing.");
                 else
-                    manifest = ModManifest.Parse(source.ReadAllText("mod.json"));
+                    manifest = ModManifest.Parse(source.ReadAllText(ModManifest.FileName));
             }
             catch (Exception ex)
             {
@@ -56,9 +56,9 @@ namespace Ambermoon.Mod.Packaging
             if (manifest?.HasCode == true && !source.Exists(manifest.Assembly))
                 errors.Add($"The mod assembly '{manifest.Assembly}' is missing.");
 
-            if (source.Exists("quests.json"))
+            if (source.Exists(ModQuests.FileName))
             {
-                try { ModQuests.Parse(source.ReadAllText("quests.json")); }
+                try { ModQuests.Parse(source.ReadAllText(ModQuests.FileName)); }
                 catch (Exception ex) { errors.Add(ex.Message); }
             }
 
