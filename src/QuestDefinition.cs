@@ -109,44 +109,41 @@ namespace Ambermoon.Mod
         /// </summary>
         public QuestTriggerType Type { get; set; }
         /// <summary>
-        /// The target step to trigger for <see cref="QuestTriggerType.Step"/>.
+        /// The target step to trigger for <see cref="QuestTriggerType.StepCompleted"/>.
         /// </summary>
         public string? Step { get; set; }
         /// <summary>
-        /// The target map for <see cref="QuestTriggerType.EventTrigger"/>, <see cref="QuestTriggerType.TakeItemFromChest"/>,
-        /// <see cref="QuestTriggerType.TakeItemFromFruitTree"/> and <see cref="QuestTriggerType.TakeItemFromNpc"/> unless the map index is already
-        /// passed to a quest event as an argument (by the game).
+        /// The target map for <see cref="QuestTriggerType.Map"/> and <see cref="QuestTriggerType.Event"/>.
         /// </summary>
         public uint? Map { get; set; }
         /// <summary>
-        /// The target X coordinate for <see cref="QuestTriggerType.EventTrigger"/>.
+        /// The target X coordinate for <see cref="QuestTriggerType.Map"/> and <see cref="QuestTriggerType.Event"/>.
         /// </summary>
         public uint? X { get; set; }
         /// <summary>
-        /// The target Y coordinate for <see cref="QuestTriggerType.EventTrigger"/>.
+        /// The target Y coordinate for <see cref="QuestTriggerType.Map"/> and <see cref="QuestTriggerType.Event"/>.
         /// </summary>
         public uint? Y { get; set; }
         /// <summary>
-        /// The event type (talk, tavern, ...) to trigger <see cref="QuestTriggerType.EventTrigger"/>. Note that you usually
+        /// The event type (talk, tavern, ...) to trigger <see cref="QuestTriggerType.Event"/>. Note that you usually
         /// want to include other parameters like <see cref="Map"/> and <see cref="X"/> and <see cref="Y"/>
         /// so the event is only triggered for a specific event in a specific location.
         /// </summary>
         public EventType? EventType { get; set; }
         /// <summary>
-        /// The item index to trigger events for events like <see cref="QuestTriggerType.TakeItemFromChest"/>,
-        /// <see cref="QuestTriggerType.TakeItemFromFruitTree"/> and <see cref="QuestTriggerType.TakeItemFromNpc"/>.
+        /// The item index for <see cref="QuestTriggerType.Item"/>.
         /// </summary>
         public uint? Item { get; set; }
         /// <summary>
-        /// The monster group index for <see cref="QuestTriggerType.DefeatMonsterGroup"/>.
+        /// The monster group index for <see cref="QuestTriggerType.Battle"/>.
         /// </summary>
         public uint? MonsterGroup { get; set; }
         /// <summary>
-        /// The party member index for <see cref="QuestTriggerType.PartyLevelReached"/>.
+        /// The party member index for <see cref="QuestTriggerType.PartyMemberJoined"/>.
         /// </summary>
         public uint? PartyMember { get; set; }
         /// <summary>
-        /// The expected level to be reached by <see cref="PartyMember"/> for <see cref="QuestTriggerType.PartyLevelReached"/>.
+        /// The expected level to be reached by a party member for <see cref="QuestTriggerType.Level"/>.
         /// </summary>
         public uint? Level { get; set; }
         /// <summary>
