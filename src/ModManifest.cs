@@ -31,7 +31,7 @@ namespace Ambermoon.Mod
         public int ApiVersion { get; set; } = CurrentApiVersion;
         public ModBaseRequirement Base { get; set; } = new();
         /// <summary>
-        /// Path to an assembly (.dll) inside the mod that is kind of an addintional script besides the manifest
+        /// Path to an assembly (.dll) inside the mod that is kind of an additional script besides the manifest
         /// that can call functions from the mod API to more comprehensively modify the game.
         /// Can for example be used to directly read some memory from a specific save slot or to display
         /// some specific information to the player.

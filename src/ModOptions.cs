@@ -75,7 +75,7 @@ namespace Ambermoon.Mod
         /// Converts a JSON token of user settings to CLR types.
         /// <para>
         /// Note: JToken.To* methods are not used so they don't match more types like for example
-        /// strings to bool or enums and safes an otherwise meaningless full roundtrip of JSON serialization.
+        /// strings to bool or enums and saves an otherwise meaningless full roundtrip of JSON serialization.
         /// </para>
         /// </summary>
         static bool TryConvert(JToken token, Type type, out object? value)

@@ -10,7 +10,7 @@ namespace Ambermoon.Mod
     public static class ModText
     {
         /// <summary>
-        /// Picks the text for the given language from a language splitted text with a fallback to English
+        /// Picks the text for the given language from a language split text with a fallback to English
         /// and then to any available text.
         /// </summary>
         public static string Get(IReadOnlyDictionary<string, string> texts, GameLanguage language)

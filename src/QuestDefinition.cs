@@ -77,7 +77,7 @@ namespace Ambermoon.Mod
         /// </summary>
         public Dictionary<string, string>? Hint { get; set; }
         /// <summary>
-        /// Set this to "true" if this step should show up as active from the start which is independant of the conditions
+        /// Set this to "true" if this step should show up as active from the start which is independent of the conditions
         /// in this step! So setting this to "true" means that the step is already active when the save game starts
         /// (if no stored state is supplied for the save game). In that case all activation conditions are just ignored.
         /// <br />You usually want this to be just "false".
