@@ -14,7 +14,7 @@ namespace Ambermoon.Mod.Assets
     /// they are added, and each info list stays parallel to its graphic list.
     /// </summary>
     public class LabdataBuilder
-	{
+    {
         readonly ModApi api;
         readonly TileFlags combatBackgroundFlags;
         public Labdata Labdata { get; }
