@@ -436,9 +436,7 @@ namespace Ambermoon.Mod
 
         public IReadOnlyList<QuestLogEntry> GetEntries(GameLanguage language)
         {
-            var result = new List<QuestLogEntry>();
-
-            result.AddRange(quests.Select(quest => new QuestLogEntry(quest.Id, ModText.Get(quest.Name, language),
+            return quests.Select(quest => new QuestLogEntry(quest.Id, ModText.Get(quest.Name, language),
                 new List<QuestLogSubEntry>(quest.Steps.Select(step =>
                 {
                     var state = progress[step.Id];
@@ -451,9 +449,7 @@ namespace Ambermoon.Mod
 
                     return new QuestLogSubEntry(text, questState,
                         step.Hint == null ? null : ModText.Get(step.Hint, language));
-                })))));
-
-            return result;
+                })))).ToList();
         }
     }
 }
